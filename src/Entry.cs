@@ -73,8 +73,10 @@ namespace MIRIVO.Sys.DisplayControl
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_VideoController"))
+                using (var results = searcher.Get())
                 {
-                    foreach (var obj in searcher.Get())
+                    foreach (var obj in results)
+                    using (obj)
                     {
                         // Video controllers are checked in the order WMI enumerates them, and the
                         // first name that matches decides the vendor. Intel is tested first, so a

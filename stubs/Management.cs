@@ -9,9 +9,21 @@ namespace System.Management
         public object Value { get; set; }
     }
 
-    public class ManagementObject
+    public class ManagementObject : IDisposable
     {
         public Dictionary<string, PropertyData> Properties { get; } = new Dictionary<string, PropertyData>();
+
+        public void Dispose()
+        {
+        }
+    }
+
+    // Holds nothing native here, so disposing it releases nothing.
+    public class ManagementObjectCollection : List<ManagementObject>, IDisposable
+    {
+        public void Dispose()
+        {
+        }
     }
 
     public class ManagementObjectSearcher : IDisposable
@@ -23,9 +35,9 @@ namespace System.Management
             _query = query;
         }
 
-        public List<ManagementObject> Get()
+        public ManagementObjectCollection Get()
         {
-            var objects = new List<ManagementObject>();
+            var objects = new ManagementObjectCollection();
             if (_query.EndsWith("FROM Win32_VideoController", StringComparison.OrdinalIgnoreCase))
             {
                 var names = Environment.GetEnvironmentVariable("VIDEO_CONTROLLERS") ?? "";

@@ -81,7 +81,7 @@ namespace MIRIVO.Sys.DisplayControl
                         // Video controllers are checked in the order WMI enumerates them, and the
                         // first name that matches decides the vendor. Intel is tested first, so a
                         // name that contains both keywords counts as Intel.
-                        var controller = (obj as ManagementObject).Properties["Name"];
+                        var controller = obj.Properties["Name"];
                         var value = (string)controller.Value;
 
                         if (!string.IsNullOrEmpty(value))
@@ -115,7 +115,7 @@ namespace MIRIVO.Sys.DisplayControl
         /// </summary>
         /// <param name="sender"></param>
         /// <param name="e"></param>
-        private void DisplayStateHelper_DisplayStateChangedEvent(object sender, Sys.CommonLib.DisplayStateHelper.DisplayState e)
+        private void DisplayStateHelper_DisplayStateChangedEvent(object sender, DisplayState e)
         {
             SysLoggingHelper.Log(
                 $"DisplayControl.DisplayStateChanged: {e.ToString()}");

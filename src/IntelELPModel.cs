@@ -405,7 +405,7 @@ namespace MIRIVO.Sys.DisplayControl
         {
             lock (_dllLock)
             {
-                var result = (uint)0;
+                uint result = 0;
 
                 try 
                 { 
